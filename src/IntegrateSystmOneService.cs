@@ -88,7 +88,7 @@ namespace IntegrateSystmOneService
                 return;
             }
 
-            _globalSettings.SetSites(Site.StringListToSiteList(settings.Sites.ToList()));
+            _globalSettings.SetSites(Integrate.SharedSchemas.Site.StringListToSiteList(settings.Sites.ToList()));
             _globalSettings.SetPort(settings.Port);
             _globalSettings.SetDebug(settings.Debug);
 
