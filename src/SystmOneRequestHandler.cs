@@ -657,6 +657,9 @@ namespace IntegrateSystmOneService
                             case "Did Not Attend":
                                 appointmentStatus = "6";
                                 break;
+                            case "Cancelled by Patient":
+                                appointmentStatus = "5";
+                                break;
                             default:
                                 appointmentStatus = "1";
                                 break;

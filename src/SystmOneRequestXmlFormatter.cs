@@ -239,16 +239,6 @@ namespace IntegrateSystmOneService
             {
                 if (healthUpdate.Asthma?.AsthmaSleep ?? false)
                 {
-                    var clinCode = xmlWriter.CreateAndAppendElement("ClinicalCode", null, updateEvent);
-                    var code = xmlWriter.CreateAndAppendElement("Code", null, clinCode);
-                    xmlWriter.AttachAttribute("Scheme", "Snomed", code);
-                    xmlWriter.AttachAttribute("Code", "170631002", code);
-                }
-            }
-            if (healthUpdate.Asthma?.AsthmaState ?? false)
-            {
-                if (healthUpdate.Asthma?.AsthmaSleep ?? false)
-                {
                     //Snomed code 170631002 for asthma affecting sleep does not exist in SystmOne
                     var clinCode = xmlWriter.CreateAndAppendElement("ClinicalCode", null, updateEvent);
                     var code = xmlWriter.CreateAndAppendElement("Code", null, clinCode);
