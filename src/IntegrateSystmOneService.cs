@@ -2,9 +2,10 @@
  * Runs as a Windows service that reads a JSON settings file on start, validates it, and copies the
  * sites, port and debug flag into one shared settings object. That object then goes to a UDP
  * announcer and a socket server, and each runs on its own thread so that OnStart can return. If
- * the settings file is missing or incomplete, OnStart writes a template or logs an error and calls
- * OnStop before any thread exists. Stop and shutdown both go through Terminate, which signals the
- * threads, stops the server and waits for both threads before logging.
+ * the settings file is missing or incomplete, OnStart writes a template or logs an error, calls
+ * OnStop before any thread exists and throws, so the start is reported as failed. Stop and
+ * shutdown both go through Terminate, which signals the threads, stops the server and waits for
+ * both threads before logging.
  */
 using System;
 using System.Diagnostics;
@@ -32,7 +33,7 @@ namespace IntegrateSystmOneService
         private readonly SystmOneGlobalSettings _globalSettings = new SystmOneGlobalSettings();
         private Log _log;
         /// <summary>
-        /// Stays null if OnStart returns early, which is why Terminate uses null-conditional calls.
+        /// Stays null if OnStart ends early, which is why Terminate uses null-conditional calls.
         /// </summary>
         private Thread _udpAnnoucerThread;
         private Thread _socketServerThread;
@@ -73,7 +74,7 @@ namespace IntegrateSystmOneService
                 // OnStop runs here with the server and threads still null; Terminate tolerates
                 // that and only logs.
                 OnStop();
-                return;
+                throw new InvalidOperationException($"Settings file missing at {settingsFile}");
             }
 
             var settings = settingsWorker.GetPmsServiceSettings(settingsFile);
@@ -85,7 +86,7 @@ namespace IntegrateSystmOneService
             {
                 _log.LogError("IntegrateSystmOneService : OnStart", $"Settings file at {settingsFile} is missing required settings please update");
                 OnStop();
-                return;
+                throw new InvalidOperationException($"Settings file at {settingsFile} is missing required settings");
             }
 
             _globalSettings.SetSites(Integrate.SharedSchemas.Site.StringListToSiteList(settings.Sites.ToList()));

@@ -857,8 +857,13 @@ namespace IntegrateSystmOneService
                     PostCode = patientDetails.Response.Demographics.Address?.Postcode
                 };
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _log.LogError(
+                    "SystmOneRequestHandler : GetPatient",
+                    _requestId,
+                    _integrationId,
+                    $"Unknown exception thrown {ex}");
                 return null; 
             }
         }

@@ -19,8 +19,7 @@ namespace IntegrateSystmOneService.Tests
         public void FirstRun_WritesTemplate_LogsError_StartsNothing()
         {
             var mark = TestService.LogMark();
-            var service = TestService.Start(settings: null);
-            service.Stop();
+            Assert.Throws<InvalidOperationException>(() => TestService.Start(settings: null));
 
             var template = JObject.Parse(File.ReadAllText(TestService.SettingsFile));
             Assert.Equal(7472, (int)template["port"]);
@@ -39,7 +38,7 @@ namespace IntegrateSystmOneService.Tests
         public void BadSettings_AreRefused_AndNothingStarts(string settings)
         {
             var mark = TestService.LogMark();
-            TestService.Start(settings).Stop();
+            Assert.Throws<InvalidOperationException>(() => TestService.Start(settings));
 
             var log = TestService.LogSince(mark);
             Assert.Contains("is missing required settings", log);
