@@ -15,8 +15,6 @@ using Integrate.SharedFunctions;
 using Integrate.SharedSchemas;
 using Integrate.SharedSchemas.ServiceManagement;
 using Newtonsoft.Json;
-using JsonSerializerSettings = Newtonsoft.Json.JsonSerializerSettings;
-using Constants = IntegrateSystmOneService.Constants;
 using System.ServiceProcess;
 using System.Net;
 using System.Linq;
@@ -35,7 +33,7 @@ namespace IntegrateSystmOneService
         /// <summary>
         /// Stays null if OnStart ends early, which is why Terminate uses null-conditional calls.
         /// </summary>
-        private Thread _udpAnnoucerThread;
+        private Thread _udpAnnouncerThread;
         private Thread _socketServerThread;
         private SystmOneSocketserver _systmOneSocketServer;
 
@@ -100,8 +98,8 @@ namespace IntegrateSystmOneService
             #region Udp Server
             _log.LogMessage("OnStart", "Starting UDP announcer");
             SharedUdpAnnouncer udpAnnouncer = new SharedUdpAnnouncer(31337,_globalSettings.IntegrationName,_log, _globalSettings);
-            _udpAnnoucerThread = new Thread(udpAnnouncer.Start);
-            _udpAnnoucerThread.Start();
+            _udpAnnouncerThread = new Thread(udpAnnouncer.Start);
+            _udpAnnouncerThread.Start();
             #endregion
 
             #region Socket Server
@@ -150,7 +148,7 @@ namespace IntegrateSystmOneService
             // Stopped before the joins so the server's Start loop can end and its thread can
             // finish.
             _systmOneSocketServer?.Stop();
-            _udpAnnoucerThread?.Join();
+            _udpAnnouncerThread?.Join();
             _socketServerThread?.Join();
             // Logged last, after both threads have been joined.
             _log.LogMessage("IntegrateSystmOneService : Terminate", message);
