@@ -171,14 +171,14 @@ namespace IntegrateSystmOneService
                 xmlWriter.CreateAndAppendElement("PseudoNumber", split[0], identity);
             }
 
-            var functionParams = xmlWriter.CreateAndAppendElement("Demographics", null, functionParameters);
+            var demographicsElement = xmlWriter.CreateAndAppendElement("Demographics", null, functionParameters);
 
             if (!string.IsNullOrEmpty(demographics.HouseNumber) ||
                 !string.IsNullOrEmpty(demographics.Road) ||
                 !string.IsNullOrEmpty(demographics.Postcode) ||
                 !string.IsNullOrEmpty(demographics.Town))
             {
-                var address = xmlWriter.CreateAndAppendElement("Address", null, functionParams);
+                var address = xmlWriter.CreateAndAppendElement("Address", null, demographicsElement);
                 xmlWriter.CreateAndAppendElement("HouseNumber", string.IsNullOrEmpty(demographics.HouseNumber) ? "Unspecified" : demographics.HouseNumber, address);
                 xmlWriter.CreateAndAppendElement("Road", string.IsNullOrEmpty(demographics.Road) ? "Unspecified" : demographics.Road, address);
                 xmlWriter.CreateAndAppendElement("Postcode", string.IsNullOrEmpty(demographics.Postcode) ? "Unspecified" : demographics.Postcode, address);
@@ -187,22 +187,22 @@ namespace IntegrateSystmOneService
 
             if (!string.IsNullOrEmpty(demographics.HomeTelephone))
             {
-                xmlWriter.CreateAndAppendElement("HomeTelephone", demographics.HomeTelephone, functionParams);
+                xmlWriter.CreateAndAppendElement("HomeTelephone", demographics.HomeTelephone, demographicsElement);
             }
 
             if (!string.IsNullOrEmpty(demographics.WorkTelephone))
             {
-                xmlWriter.CreateAndAppendElement("WorkTelephone", demographics.WorkTelephone, functionParams);
+                xmlWriter.CreateAndAppendElement("WorkTelephone", demographics.WorkTelephone, demographicsElement);
             }
 
             if (!string.IsNullOrEmpty(demographics.MobileTelephone))
             {
-                xmlWriter.CreateAndAppendElement("MobileTelephone", demographics.MobileTelephone, functionParams);
+                xmlWriter.CreateAndAppendElement("MobileTelephone", demographics.MobileTelephone, demographicsElement);
             }
 
             if (!string.IsNullOrEmpty(demographics.Email))
             {
-                xmlWriter.CreateAndAppendElement("EmailAddress", demographics.Email, functionParams);
+                xmlWriter.CreateAndAppendElement("EmailAddress", demographics.Email, demographicsElement);
             }
             return xmlWriter.Document.InnerXml;
         }
