@@ -1,5 +1,5 @@
 /*
- * Jobs 7 to 19: each request sent to the service's port, answered from the stand-in's sample
+ * Each request sent to the service's port, answered from the stand-in's sample
  * practice (stubs/ClinicalSystemStandIn/sample-data.xml), which is started fresh for each test.
  */
 using System;

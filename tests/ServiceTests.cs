@@ -1,6 +1,6 @@
 /*
- * Jobs 1 to 5: the service's start on its settings file, its stop, its discovery answer, and the
- * request socket's error replies.
+ * The service's start on its settings file, its stop, its discovery answer, and the request
+ * socket's error replies.
  */
 using System;
 using System.IO;
