@@ -1,9 +1,11 @@
 /*
  * The answer to GetPatientRecord with the Demographics filter.
  */
+using System.Xml.Serialization;
+
 namespace IntegrateSystmOneService.Models
 {
-    [System.Xml.Serialization.XmlRoot("ClientIntegrationResponse")]
+    [XmlRoot("ClientIntegrationResponse")]
     public class GetPatientRecord
     {
         public PatientRecordResponse Response { get; set; }

@@ -1,9 +1,11 @@
 /*
  * The answer to UpdatePatientRecord: the appointment that was changed, when one was.
  */
+using System.Xml.Serialization;
+
 namespace IntegrateSystmOneService.Models
 {
-    [System.Xml.Serialization.XmlRoot("ClientIntegrationResponse")]
+    [XmlRoot("ClientIntegrationResponse")]
     public class UpdatePatient
     {
         public UpdatePatientResponse Response { get; set; }
@@ -11,7 +13,7 @@ namespace IntegrateSystmOneService.Models
 
     public class UpdatePatientResponse : ClientIntegrationResponse
     {
-        [System.Xml.Serialization.XmlElement("AppointmentUID")]
+        [XmlElement("AppointmentUID")]
         public string AppointmentUid { get; set; }
     }
 }
